@@ -152,7 +152,7 @@ public class IxnomexInitiumSASolver
     /// <summary>
     /// Returns the compact index for an id, assigning the next free one on first sight.
     /// </summary>
-    private int Index(int key)
+    internal int Index(int key)
     {
         string indexKey = key.ToString();
         if (keysToIndex.ContainsKey(indexKey))

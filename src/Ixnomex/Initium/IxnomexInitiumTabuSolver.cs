@@ -139,7 +139,7 @@ public class IxnomexInitiumTabuSolver
     /// <summary>
     /// Assigns indices 0, 1, 2 in first-seen order; repeats return the stored index.
     /// </summary>
-    private int Index(int key)
+    internal int Index(int key)
     {
         string indexKey = key.ToString();
         if (keysToIndex.ContainsKey(indexKey))

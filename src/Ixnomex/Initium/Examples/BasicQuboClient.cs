@@ -28,9 +28,11 @@ class BasicQuboClient
         CreateQuboEntry(qubo, 2, 3, -3.22);
 
 
-        // Arguments: port 80, 1000 iterations, start temperature 10, cooling rate 0.01, 10 reads,
-        // 3600 s timeout.
-        IxnomexInitiumSASolver solver = new IxnomexInitiumSASolver("203.0.113.10", 80, 1000, 10, 0.01, 10, 3600);
+        // Host and port from args[0] and args[1], else 203.0.113.10 and 80; then 1000 iterations,
+        // start temperature 10, cooling rate 0.01, 10 reads, 3600 s timeout.
+        string host = args.Length > 0 ? args[0] : "203.0.113.10";
+        int port = args.Length > 1 ? int.Parse(args[1]) : 80;
+        IxnomexInitiumSASolver solver = new IxnomexInitiumSASolver(host, port, 1000, 10, 0.01, 10, 3600);
 
         Dictionary<string, object> solution = solver.Solve(qubo);
         Dictionary<string, object> bestState = (Dictionary<string, object>)solution["best_state"];
