@@ -83,9 +83,9 @@ public static class SolverService
         }
 
         var qubo = new Qubo(rows);
-        var deadline = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         double seconds = (double)request["timeout"];
-        Func<bool> late = () => deadline.Elapsed.TotalSeconds >= seconds;
+        Func<bool> late = () => clock.Elapsed.TotalSeconds >= seconds;
         int[] best = anneal
             ? qubo.Anneal(maxIter, (double)request["temp"], (double)request["cooling_rate"], (int)request["num_reads"], late)
             : qubo.TabuSearch(maxIter, (int)request["tabu_tenure"], late);
