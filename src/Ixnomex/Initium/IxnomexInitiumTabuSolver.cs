@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Runtime.ExceptionServices;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Ixnomex.Initium;
