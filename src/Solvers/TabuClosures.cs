@@ -23,10 +23,10 @@ namespace Solvers
         var j = @this.Index(entry.Key[1]);
         // The lower index always comes first, so swapped pairs produce identical rows. For
         // example, 5 and 1 give 1, 5, then the weight.
-        var s = Math.Min(i, j);
-        var t = Math.Max(i, j);
-        var u = entry.Value;
-        return FSharpList<object>.Cons(s, FSharpList<object>.Cons(t, FSharpList<object>.Cons(u, FSharpList<object>.Empty)));
+        var min = Math.Min(i, j);
+        var max = Math.Max(i, j);
+        var weight = entry.Value;
+        return FSharpList<object>.Cons(min, FSharpList<object>.Cons(max, FSharpList<object>.Cons(weight, FSharpList<object>.Empty)));
       }
     }
 
@@ -65,8 +65,8 @@ namespace Solvers
       /// </summary>
       public override FSharpFunc<int, string> Invoke(string text)
       {
-        var i = Outer.Invoke(text);
-        return new StringFromIntClosure(i);
+        var inner = Outer.Invoke(text);
+        return new StringFromIntClosure(inner);
       }
     }
   }
