@@ -11,10 +11,7 @@ class BasicQuboClient
     /// </summary>
     static void Main(string[] args)
     {
-        var qubo = new Dictionary<List<int>, double>
-
-        {
-        };
+        var qubo = new Dictionary<List<int>, double>();
 
         CreateQuboEntry(qubo, 0, 0, 3.4);
         CreateQuboEntry(qubo, 1, 1, 4.5);
